@@ -413,7 +413,7 @@ namespace SyviZo
                 control.MouseMove += delegate { if (dragging) Location = new Point(Cursor.Position.X - offset.X, Cursor.Position.Y - offset.Y); };
                 control.MouseUp += delegate(object sender, MouseEventArgs e) { dragging = false; ((Control)sender).Capture = false; };
             }
-            main.Hints.SetToolTip(logo, "Open timer-site.example");
+            main.Hints.SetToolTip(logo, "Open timetools.example");
             main.Hints.SetToolTip(restore, "Restore full window");
             main.Hints.SetToolTip(close, "Close app");
             main.Hints.SetToolTip(time, "Drag to move; double-click to restore");

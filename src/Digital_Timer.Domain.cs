@@ -9,6 +9,9 @@ using System.Runtime.Serialization.Json;
 using System.Text;
 
 namespace SyviZo {
+public enum CountdownState { Ready, Running, Paused, Finished, Stopped }
+public enum StopwatchState { Ready, Running, Paused, Stopped }
+
 /// <summary>Countdown model with an injectable monotonic clock.</summary>
 public sealed class Countdown {
   private readonly Func<double> clock;

@@ -362,7 +362,7 @@ public sealed class MainForm : Form {
         if (message.WParam.ToInt64()==3 && (message.Msg==0x00A1 || message.Msg==0x00A2 || message.Msg==0x00A3)) {
             // Deferred with BeginInvoke so the browser launch runs after the non-client message
             // finishes, not inside the window procedure.
-            if (message.Msg==0x00A2) BeginInvoke(new Action(OpenWebsite));
+            if (message.Msg==0x00A3) BeginInvoke(new Action(OpenWebsite));
             message.Result=IntPtr.Zero;return;
         }
         base.WndProc(ref message);
