@@ -112,7 +112,8 @@ public sealed class SymbolButton : Control {
 /// <summary>Day/night toggle control with keyboard and focus support.</summary>
 public sealed class ThemeSwitch : Control {
   public bool Night; public Palette Colors;
-  public ThemeSwitch() { Size = new Size(104, 30); Cursor = Cursors.Hand; TabStop = true; SetStyle(ControlStyles.UserPaint | ControlStyles.Selectable | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true); }
+  public ThemeSwitch() { Size = new Size(104, 30); Cursor = Cursors.Hand; TabStop = true; SetStyle(ControlStyles.UserPaint | ControlStyles.Selectable | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+    GotFocus += delegate { Invalidate(); }; LostFocus += delegate { Invalidate(); }; }
   protected override bool IsInputKey(Keys keyData) { switch (keyData & Keys.KeyCode) { case Keys.Return: case Keys.Space: return true; } return base.IsInputKey(keyData); }
   protected override void OnKeyDown(KeyEventArgs e) { if (Enabled && (e.KeyCode == Keys.Space || e.KeyCode == Keys.Return)) { OnClick(EventArgs.Empty); e.SuppressKeyPress = true; } base.OnKeyDown(e); }
   protected override void OnPaint(PaintEventArgs e) { Palette p = Colors ?? Palette.Get(true);

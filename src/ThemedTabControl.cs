@@ -15,13 +15,14 @@ namespace SyviZo
                 // A null palette is allowed and turns off all custom drawing until a palette is
                 // set.
                 colors = value;
+                DrawMode = value == null ? TabDrawMode.Normal : TabDrawMode.OwnerDrawFixed;
                 Invalidate();
             }
         }
 
         public ThemedTabControl()
         {
-            DrawMode = TabDrawMode.OwnerDrawFixed;
+            DrawMode = TabDrawMode.Normal;
         }
 
         protected override void OnDrawItem(DrawItemEventArgs e)

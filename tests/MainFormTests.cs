@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -96,7 +97,17 @@ public class MainFormTests {
     form.SetNight(false);
     Assert.Equal(Palette.Get(false).Background, form.Colors.Background);
     form.Close();
-    using (var next = Open(settings)) Assert.Equal(Palette.Get(false).Background, next.Colors.Background);
+    using (var next = Open(settings)) {
+      Assert.Equal(Palette.Get(false).Background, next.Colors.Background);
+      var tabs = next.Controls.OfType<ThemedTabControl>().Single();
+      tabs.Colors = null;
+      Rectangle header = tabs.GetTabRect(1);
+      using (var image = new Bitmap(tabs.Width, tabs.Height)) {
+        tabs.DrawToBitmap(image, new Rectangle(Point.Empty, tabs.Size));
+        // Without a palette the tabs draw themselves, so the caption's strokes cross the header's middle row.
+        Assert.True(Enumerable.Range(header.Left + 2, header.Width - 4).Select(x => image.GetPixel(x, header.Top + header.Height / 2).ToArgb()).Distinct().Count() > 1);
+      }
+    }
   }
 
   [Fact]
