@@ -10,7 +10,7 @@ namespace SyviZo {
 public sealed class MainForm : Form {
     public const string Version="0.9";
     const int ClockPanelHeight=122;
-    const int ClockSpaceSaved=40;
+    const int FloatingRowOffset=40;
     readonly AlarmEngine alarm=new AlarmEngine();
     readonly System.Windows.Forms.Timer tick=new System.Windows.Forms.Timer();
     readonly System.Windows.Forms.Timer previewTimer=new System.Windows.Forms.Timer();
@@ -412,10 +412,10 @@ public sealed class MainForm : Form {
             // to is kept on later minimizes.
             if(!positioned){
                 Rectangle workArea=Screen.FromRectangle(fullBounds).WorkingArea;
-                // Puts the floating row at the right edge of the full window, ClockSpaceSaved
+                // Puts the floating row at the right edge of the full window, FloatingRowOffset
                 // pixels below its top, then clamps to the screen's working area. Left and top win
                 // over right and bottom if the row is larger than the work area.
-                floating.Location=new Point(Math.Max(workArea.Left,Math.Min(fullBounds.Right-floating.Width,workArea.Right-floating.Width)),Math.Max(workArea.Top,Math.Min(fullBounds.Top+ClockSpaceSaved,workArea.Bottom-floating.Height)));
+                floating.Location=new Point(Math.Max(workArea.Left,Math.Min(fullBounds.Right-floating.Width,workArea.Right-floating.Width)),Math.Max(workArea.Top,Math.Min(fullBounds.Top+FloatingRowOffset,workArea.Bottom-floating.Height)));
                 positioned=true;
             }
             // WindowState is reset to Normal while hidden, so the later Show does not come back
