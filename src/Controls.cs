@@ -303,9 +303,9 @@ namespace SyviZo
             // structure. Size has to hold the structure's byte size before the call.
             ScrollBarInfo info = new ScrollBarInfo { Size = Marshal.SizeOf(typeof(ScrollBarInfo)), State = new uint[6] };
             NativeThemeSurface.Rect window;
-            // Addition binds tighter than &, so the mask is 0x18000. Painting is skipped when the
-            // bar is invisible or offscreen, or when the window rectangle cannot be read.
-            if (!GetScrollBarInfo(Handle, -5, ref info) || (info.State[0] & 0x8000 + 0x10000) != 0 || !GetWindowRect(Handle, out window)) return; // invisible/offscreen
+            // Painting is skipped when the bar is invisible or offscreen, or when the window
+            // rectangle cannot be read.
+            if (!GetScrollBarInfo(Handle, -5, ref info) || (info.State[0] & (0x8000 | 0x10000)) != 0 || !GetWindowRect(Handle, out window)) return; // invisible/offscreen
             Rectangle bar = info.Bar.Bounds;
             // The bar rectangle arrives in screen coordinates and the window DC starts at the
             // window's top-left corner. With the window at (200,100), a bar left edge of 380
@@ -336,9 +336,9 @@ namespace SyviZo
                     int top = Math.Max(bar.Top + arrow, Math.Min(bar.Bottom - arrow, bar.Top + info.ThumbTop));
                     int bottom = Math.Max(top, Math.Min(bar.Bottom - arrow, bar.Top + info.ThumbBottom));
                     Rectangle thumb = new Rectangle(bar.Left + 2, top, Math.Max(1, bar.Width - 4), bottom - top);
-                    // The mask is 0x8001. The thumb is left unfilled when State[3], the thumb
-                    // entry, is invisible or unavailable.
-                    if (thumb.Height > 0 && (info.State[3] & 0x8000 + 0x00000001) == 0)
+                    // The thumb is left unfilled when State[3], the thumb entry, is invisible or
+                    // unavailable.
+                    if (thumb.Height > 0 && (info.State[3] & (0x8000 | 0x00000001)) == 0)
                     using (Brush line = new SolidBrush(colors.Line)) graphics.FillRectangle(line, thumb);
                     using (Pen pen = new Pen(colors.Line))
                     {
